@@ -44,14 +44,14 @@ namespace WELNEVEL.Framework.Rawe
 
         /// <summary>
         /// Counters and per-second rates for one manager. Received is advanced by the raising
-        /// threads and Processed by the dispatch thread, and nothing synchronizes them.
+        /// threads under a lock on this object, Processed by the dispatch thread alone.
         /// </summary>
         public class EventManagerStats
         {
             long _lastReceived = 0;
             long _lastProcessed = 0;
 
-            DateTime _lastTime;
+            System.Diagnostics.Stopwatch _sinceLastTick = System.Diagnostics.Stopwatch.StartNew();
 
             System.Timers.Timer _avgTimer;
             APluginEventManager _manager;
@@ -69,8 +69,6 @@ namespace WELNEVEL.Framework.Rawe
                 this._avgTimer = new System.Timers.Timer(10000);
                 this._avgTimer.Elapsed += new System.Timers.ElapsedEventHandler(_avgTimer_Elapsed);
                 this._avgTimer.Enabled = true;
-
-                this._lastTime = DateTime.Now;
             }
 
             public long Received { get => received; internal set => received = value; }
@@ -94,8 +92,7 @@ namespace WELNEVEL.Framework.Rawe
             }
 
             /// <summary>
-            /// Clears the counters but not the last-tick snapshot. The next tick then sees counters
-            /// lower than the snapshot and reports negative rates for one period.
+            /// Clears the counters and the last-tick snapshot, so the next tick measures from here.
             /// </summary>
             public void Reset()
             {
@@ -104,6 +101,9 @@ namespace WELNEVEL.Framework.Rawe
                 Processed = 0;
                 ProcessedInSecond = 0;
                 Notifications = 0;
+                _lastReceived = 0;
+                _lastProcessed = 0;
+                _sinceLastTick.Restart();
             }
 
             public void Stop()
@@ -117,20 +117,18 @@ namespace WELNEVEL.Framework.Rawe
 
             /// <summary>
             /// Called on a thread-pool thread every 10 seconds. Each rate is the counter's growth
-            /// divided by the real time elapsed since the last tick, not by the nominal 10 seconds.
+            /// divided by the time elapsed since the last tick on a monotonic clock, not by the
+            /// nominal 10 seconds.
             /// For example, 250 more processed events over 10.2 s gives about 24.5 per second. The
-            /// snapshot of the last values and time is taken after the division, so the next tick
-            /// measures only its own window.
+            /// clock restarts as it is read and the last values are taken after the division, so
+            /// the next tick measures only its own window.
             /// </summary>
             void _avgTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
             {
-                DateTime currentTime = DateTime.Now;
-                // Elapsed time is read from the wall clock, so a change to the system clock can
-                // make this zero or negative and skew both rates.
-                double secondToLastUpdate = (currentTime - _lastTime).TotalSeconds;
+                double secondToLastUpdate = _sinceLastTick.Elapsed.TotalSeconds;
+                _sinceLastTick.Restart();
                 ProcessedInSecond = (Processed - _lastProcessed) / secondToLastUpdate;
                 ReceivedInSecond = (Received - _lastReceived) / secondToLastUpdate;
-                _lastTime = currentTime;
                 _lastProcessed = Processed;
                 _lastReceived = Received;
             }
@@ -319,10 +317,9 @@ namespace WELNEVEL.Framework.Rawe
         {
             if (sender == null) throw new PluginEventException("Message sender can't be NULL", e);
             if (e == null) throw new PluginEventException("Raised event can't be null reference", e);
+            // Counted before the enqueue, so an event is never processed before it is received.
+            lock (Stats) Stats.Received++;
             _eventsQueue.Enqueue(e);
-            // Counted after the enqueue, so the dispatch thread can process an event before it is
-            // counted as received, and InQueue can briefly read -1.
-            Stats.Received++;
         }
 
         private void worker_DoWork(object sender, DoWorkEventArgs e)
@@ -379,6 +376,7 @@ namespace WELNEVEL.Framework.Rawe
                                 // closes it, which holds up dispatch of further events.
                                 MessageBox.Show(ex.Message + "\n" + ex.StackTrace, "Error: Notify event");
                             }
+                            lock (Stats) Stats.Notifications++;
 
                             if(logger.IsTraceEnabled)
                             {
@@ -407,7 +405,7 @@ namespace WELNEVEL.Framework.Rawe
                     MessageBox.Show(ex.Message + "\n" + ex.StackTrace, "Error");
                 }
                 // Incremented once per dequeued event, whether or not it had handlers and even if
-                // one failed. Notifications is never advanced here.
+                // one failed. Notifications counts each handler notified, above.
                 Stats.Processed++;
             }
         }
