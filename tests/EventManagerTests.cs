@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.ComponentModel.Composition.Hosting;
-using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;

@@ -4,7 +4,6 @@ using System.ComponentModel.Composition;
 using System.ComponentModel.Composition.Hosting;
 using System.IO;
 using System.Linq;
-using System.Xml.Serialization;
 
 using WELNEVEL.Framework.Rawe;
 using WELNEVEL.Framework.Rawe.Core;
