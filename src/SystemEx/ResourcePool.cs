@@ -16,7 +16,7 @@ namespace WELNEVEL.SystemEx
 
         public void Release(T resource)
         {
-            _free.Add(resource);
+            Add(resource);
         }
     }
 }
