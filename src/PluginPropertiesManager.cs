@@ -289,9 +289,15 @@ namespace WELNEVEL.Framework.Rawe
           // Setting MachineToLocalUser lets the section be defined in per-user configuration
           // files, which is where GetConfig opens it.
           section.SectionInformation.AllowExeDefinition = ConfigurationAllowExeDefinition.MachineToLocalUser;
-          config.Sections.Add(SECTION_NAME, section);
 
-          logger.Info("Default configuration has been added: " + SECTION_NAME);
+          // A section of another type holds the name until Write replaces it, so the default is
+          // added only where the name is free.
+          if (config.Sections[SECTION_NAME] == null)
+          {
+            config.Sections.Add(SECTION_NAME, section);
+
+            logger.Info("Default configuration has been added: " + SECTION_NAME);
+          }
         }
 
         return section.Options;

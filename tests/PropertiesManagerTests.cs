@@ -98,6 +98,12 @@ namespace PluginFramework.Tests
             manager.Save();
 
             Assert.Equal("saved", Text(Compose(null, typeof(TextProperties))));
+
+            // A stored section of the same name and another type gives the defaults.
+            File.WriteAllText(Directory.GetFiles(folder, "user.config", SearchOption.AllDirectories).Single(),
+                "<configuration><configSections><section name=\"DefaultPluginPropertiesConfigurationSection\" allowExeDefinition=\"MachineToLocalUser\" type=\"System.Configuration.AppSettingsSection, System.Configuration, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a\" />"
+                + "</configSections><DefaultPluginPropertiesConfigurationSection /></configuration>");
+            Assert.Equal("default", Text(Compose(null, typeof(TextProperties))));
         }
 
         [Fact]
