@@ -125,10 +125,10 @@ namespace WELNEVEL.Framework.Rawe
             /// </summary>
             void _avgTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
             {
-                double secondToLastUpdate = _sinceLastTick.Elapsed.TotalSeconds;
+                double secondsSinceLastTick = _sinceLastTick.Elapsed.TotalSeconds;
                 _sinceLastTick.Restart();
-                ProcessedInSecond = (Processed - _lastProcessed) / secondToLastUpdate;
-                ReceivedInSecond = (Received - _lastReceived) / secondToLastUpdate;
+                ProcessedInSecond = (Processed - _lastProcessed) / secondsSinceLastTick;
+                ReceivedInSecond = (Received - _lastReceived) / secondsSinceLastTick;
                 _lastProcessed = Processed;
                 _lastReceived = Received;
             }
@@ -326,7 +326,7 @@ namespace WELNEVEL.Framework.Rawe
         {
             IEventHandler[] eventHandlers;
 
-            List<IEventHandler> tmp;
+            List<IEventHandler> registeredHandlers;
 
             // The loop continues only while the thread state is exactly Background or Running. Any
             // extra state flag, such as an abort request, ends it.
@@ -340,10 +340,10 @@ namespace WELNEVEL.Framework.Rawe
                     {
                         // Handlers are copied to an array under the lock, so registering or
                         // releasing during notification does not affect the event in progress.
-                        _register.TryGetValue(pluginEvent.Name, out tmp);
-                        if (tmp != null)
+                        _register.TryGetValue(pluginEvent.Name, out registeredHandlers);
+                        if (registeredHandlers != null)
                         {
-                            eventHandlers = tmp.ToArray();
+                            eventHandlers = registeredHandlers.ToArray();
                         }
                         else
                         {
