@@ -76,7 +76,7 @@ namespace WELNEVEL.Framework.Rawe
 
       // Resolves assemblies only among those already loaded in the AppDomain, matching on the full
       // name. It loads no new file, so a plugin that is not loaded yet cannot be resolved.
-      Func<AssemblyName, Assembly> assResolver = (name) =>
+      Func<AssemblyName, Assembly> assemblyResolver = (name) =>
         {
           var assemblyName = name.FullName;
           return AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.FullName == assemblyName);
@@ -84,7 +84,7 @@ namespace WELNEVEL.Framework.Rawe
 
       // Returns null instead of throwing when the type is unknown; callers must treat null as a
       // type that was not found.
-      Type retVal = System.Type.GetType(typeName, assResolver, null);
+      Type retVal = System.Type.GetType(typeName, assemblyResolver, null);
 
       if (retVal != null)
       {
@@ -239,8 +239,7 @@ namespace WELNEVEL.Framework.Rawe
             {
               // When several entries share one type, only the first one applies, because the loop
               // breaks after a match.
-              IPluginProperties tmpPp = ObjectUtils.DeserializeXML(type, property.Data) as IPluginProperties;
-              pp.Update(tmpPp);
+              pp.Update(ObjectUtils.DeserializeXML(type, property.Data) as IPluginProperties);
               matched = true;
               break;
             }
